@@ -530,6 +530,12 @@ namespace Superior_Backup_Service
                         toDoBackup ^= ProgramData.OtherFolder;
                     }
                 }
+                else
+                {
+                    // Without Data.xml the day does not start, so the next tick reads it again.
+                    WriteToEventLog("Unable to read backup data xml file", EventLogEntryType.Error);
+                    curDate = DateTime.MinValue;
+                }
             }
 
             if (toDoBackup != adyBackup)
