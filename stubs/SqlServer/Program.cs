@@ -269,42 +269,33 @@ namespace SqlServer
 
         static string ReadValue(byte[] message, ref int position)
         {
+            // The service and the SQLDMO stand-in send only nvarchar parameters.
             byte type = message[position];
-            if (type == 0xE7 || type == 0xEF || type == 0xA7 || type == 0xAF)
+            if (type != 0xE7 && type != 0xEF)
+                throw new SqlError(8016, 16, string.Format("Parameter data type 0x{0:X2} is not supported.", type));
+            bool plp = BitConverter.ToUInt16(message, position + 1) == 0xFFFF;
+            position += 8;
+            var bytes = new MemoryStream();
+            if (plp)
             {
-                bool unicode = type == 0xE7 || type == 0xEF;
-                bool plp = BitConverter.ToUInt16(message, position + 1) == 0xFFFF;
+                ulong total = BitConverter.ToUInt64(message, position);
                 position += 8;
-                var bytes = new MemoryStream();
-                if (plp)
-                {
-                    ulong total = BitConverter.ToUInt64(message, position);
-                    position += 8;
-                    if (total == ulong.MaxValue)
-                        return null;
-                    for (int chunk; (chunk = BitConverter.ToInt32(message, position)) != 0; position += 4 + chunk)
-                        bytes.Write(message, position + 4, chunk);
-                    position += 4;
-                }
-                else
-                {
-                    int length = BitConverter.ToUInt16(message, position);
-                    position += 2;
-                    if (length == 0xFFFF)
-                        return null;
-                    bytes.Write(message, position, length);
-                    position += length;
-                }
-                return (unicode ? Encoding.Unicode : Encoding.UTF8).GetString(bytes.ToArray());
+                if (total == ulong.MaxValue)
+                    return null;
+                for (int chunk; (chunk = BitConverter.ToInt32(message, position)) != 0; position += 4 + chunk)
+                    bytes.Write(message, position + 4, chunk);
+                position += 4;
             }
-            if (type == 0x26 || type == 0x68)
+            else
             {
-                int length = message[position + 2];
-                position += 3 + length;
-                return length == 0 ? null : length == 1 ? message[position - 1].ToString() : length == 2 ? BitConverter.ToInt16(message, position - 2).ToString()
-                    : length == 4 ? BitConverter.ToInt32(message, position - 4).ToString() : BitConverter.ToInt64(message, position - 8).ToString();
+                int length = BitConverter.ToUInt16(message, position);
+                position += 2;
+                if (length == 0xFFFF)
+                    return null;
+                bytes.Write(message, position, length);
+                position += length;
             }
-            throw new SqlError(8016, 16, string.Format("Parameter data type 0x{0:X2} is not supported.", type));
+            return Encoding.Unicode.GetString(bytes.ToArray());
         }
 
         const string Name = @"\[?(\w+)\]?";
