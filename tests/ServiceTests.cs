@@ -98,6 +98,22 @@ namespace Superior_Backup.Tests
         }
 
         [Fact]
+        public void RunsTheStartUpPassAndTheTimerOneAtATime()
+        {
+            // Tax falls due just before the start-up pass, and zipping its attachments outlasts it.
+            string output = StandIn.NewFolder();
+            string attachments = StandIn.NewFolder();
+            var scan = new byte[60000000];
+            new Random(1).NextBytes(scan);
+            File.WriteAllBytes(Path.Combine(attachments, "scan.bin"), scan);
+            var data = new DsData();
+            StandIn.Item(data, "Tax", output, attachments, at: DateTime.Now.TimeOfDay + TimeSpan.FromSeconds(58));
+            string log = StandIn.RunService(data, "Successful backup attachment  Tax", 5000);
+
+            Assert.Single(log.Split(new[] { "Successful backup database [Tax]" }, StringSplitOptions.None).Skip(1));
+        }
+
+        [Fact]
         public void ZipsFoldersOnTheirDaysAndTransfersToTheNetwork()
         {
             string root = StandIn.NewFolder();
@@ -107,6 +123,7 @@ namespace Superior_Backup.Tests
             string local = Attachments(Directory.CreateDirectory(Path.Combine(root, "one", "Papers")).FullName);
             Attachments(Directory.CreateDirectory(Path.Combine(root, "two", "Papers")).FullName);
             var data = new DsData();
+            data.BackupFolder.Rows.Add("");
             data.BackupFolder.Rows.Add(Path.Combine(root, "missing"));
             data.BackupFolder.Rows.Add(local);
             data.BackupFolder.Rows.Add(Path.Combine(root, "two", "Papers"));

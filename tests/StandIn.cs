@@ -114,7 +114,7 @@ namespace Superior_Backup.Tests
                 service.OutputDataReceived += (s, e) => { };
                 service.BeginOutputReadLine();
                 var watch = Stopwatch.StartNew();
-                while (!EventLog(folder).Contains(until) && watch.Elapsed < TimeSpan.FromSeconds(60))
+                while (!EventLog(folder).Contains(until) && watch.Elapsed < TimeSpan.FromSeconds(90))
                     Thread.Sleep(100);
                 Thread.Sleep(afterMilliseconds);
                 Process.Start("kill", service.Id.ToString()).WaitForExit();

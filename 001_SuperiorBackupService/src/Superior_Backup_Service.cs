@@ -43,6 +43,7 @@ namespace Superior_Backup_Service
 
         private System.Timers.Timer timer1;
         DateTime curDate;
+        readonly object passLock = new object();
         
         private System.ComponentModel.Container components = null;
 
@@ -111,10 +112,11 @@ namespace Superior_Backup_Service
             PublishComponents();
             // OnStart must return quickly to the service control manager, so the first pass is
             // deferred by one minute onto a pool thread. Meanwhile the timer, enabled in
-            // InitializeComponent, ticks on its own schedule.
+            // InitializeComponent, ticks on its own schedule; passLock lets one pass run at a time.
             Task.Delay(TimeSpan.FromMinutes(1)).ContinueWith(_ =>
             {
-                InitializeBackupWork();
+                lock (passLock)
+                    InitializeBackupWork();
             });            
         }
 
@@ -327,7 +329,14 @@ namespace Superior_Backup_Service
             bkpdatabse.PercentCompleteNotification = 1;
             bkpdatabse.Files = "[" + destinationPath + "]";
 
-            bkpdatabse.SQLBackup(sqlServer);
+            try
+            {
+                bkpdatabse.SQLBackup(sqlServer);
+            }
+            finally
+            {
+                sqlServer.DisConnect();
+            }
 
             WriteToEventLog("Superior Backup Service: Successful backup database [" + backupSetDescription + "] - at " + destinationPath, EventLogEntryType.Information);
         }
@@ -485,7 +494,8 @@ namespace Superior_Backup_Service
 
         private void timer1_Elapsed(object sender, ElapsedEventArgs e)
         {
-            InitializeBackupWork();
+            lock (passLock)
+                InitializeBackupWork();
         }
 
         void InitializeBackupWork()
@@ -540,6 +550,9 @@ namespace Superior_Backup_Service
 
             if (toDoBackup != adyBackup)
             {
+                // A plan left from an earlier day ends with this catch-up pass, or an item
+                // deactivated or unscheduled since then would hold back every later day.
+                bool leftOver = DateTime.Now.Date != curDate;
                 // Disabling the timer stops further Elapsed events while a pass runs.
                 // System.Timers.Timer raises them on pool threads, and a long backup can outlast
                 // the interval. The finally block re-enables the timer even if a pass throws.
@@ -548,6 +561,8 @@ namespace Superior_Backup_Service
                 {
                     QueryData();
                     BackupAndZipOtherFolder();
+                    if (leftOver)
+                        adyBackup = toDoBackup;
                 }
                 finally
                 {
@@ -596,9 +611,8 @@ namespace Superior_Backup_Service
         {
             try
             {
-                // Writes are serialized because passes can run on the timer thread and the
-                // start-up task at the same time. Exceptions are swallowed so that a logging
-                // failure never stops a backup.
+                // Writes are serialized. Exceptions are swallowed so that a logging failure never
+                // stops a backup.
                 lock (this.EventLog)
                 {
                     this.EventLog.WriteEntry(message, type);
@@ -698,8 +712,8 @@ namespace Superior_Backup_Service
 
                 // Folders are grouped by their last path segment, and only the first of each group
                 // is zipped. The zip name comes from that segment, so two folders with the same
-                // name would write the same zip.
-                var dupli_BackupFolder = ds.BackupFolder.GroupBy(s => new DirectoryInfo(s.FolderName).Name);
+                // name would write the same zip. A blank name, which has no segment, is skipped below.
+                var dupli_BackupFolder = ds.BackupFolder.GroupBy(s => string.IsNullOrWhiteSpace(s.FolderName) ? s.FolderName : new DirectoryInfo(s.FolderName).Name);
                 foreach (var folderGroup in dupli_BackupFolder)
                 {
                     var shortcutBackupFolder = folderGroup.First();
@@ -759,7 +773,7 @@ namespace Superior_Backup_Service
                             }
                             else
                             {
-                                WriteToEventLog(string.Format("Superior Backup Service: Cannot find Backup Folder : " + shortcutBackupFolder.FolderName), EventLogEntryType.Error);
+                                WriteToEventLog(string.Format("Superior Backup Service: Cannot find Backup Folder : {0}", shortcutBackupFolder.FolderName), EventLogEntryType.Error);
                             }
                         }
                         finally

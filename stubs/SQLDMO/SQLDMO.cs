@@ -15,6 +15,7 @@ namespace SQLDMO
         string Login { get; set; }
         string Password { get; set; }
         void Connect(string serverName);
+        void DisConnect();
     }
 
     public class SQLServerClass : SQLServer
@@ -23,9 +24,9 @@ namespace SQLDMO
         public string Login { get; set; }
         public string Password { get; set; }
 
-        internal string ConnectionString { get; private set; }
+        internal SqlConnection Connection { get; private set; }
 
-        /// <summary>Logs in to the server, as SQL-DMO does, and keeps the login for later calls.</summary>
+        /// <summary>Logs in to the server, as SQL-DMO does, and keeps the connection until DisConnect.</summary>
         public void Connect(string serverName)
         {
             var builder = new SqlConnectionStringBuilder { DataSource = serverName, Pooling = false, IntegratedSecurity = LoginSecure };
@@ -34,9 +35,13 @@ namespace SQLDMO
                 builder.UserID = Login;
                 builder.Password = Password;
             }
-            ConnectionString = builder.ConnectionString;
-            using (var connection = new SqlConnection(ConnectionString))
-                connection.Open();
+            Connection = new SqlConnection(builder.ConnectionString);
+            Connection.Open();
+        }
+
+        public void DisConnect()
+        {
+            Connection.Close();
         }
     }
 
@@ -53,15 +58,13 @@ namespace SQLDMO
 
         public void SQLBackup(SQLServer server)
         {
-            using (var connection = new SqlConnection(((SQLServerClass)server).ConnectionString))
             using (var command = new SqlCommand("BACKUP DATABASE @database TO DISK = @file WITH " + (Initialize ? "INIT" : "NOINIT")
-                + ", NAME = @name, DESCRIPTION = @description", connection))
+                + ", NAME = @name, DESCRIPTION = @description", ((SQLServerClass)server).Connection))
             {
                 command.Parameters.AddWithValue("@database", Database);
                 command.Parameters.AddWithValue("@file", Files.Trim('[', ']'));
                 command.Parameters.AddWithValue("@name", BackupSetName);
                 command.Parameters.AddWithValue("@description", BackupSetDescription);
-                connection.Open();
                 command.ExecuteNonQuery();
             }
         }
