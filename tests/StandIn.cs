@@ -94,7 +94,7 @@ namespace Superior_Backup.Tests
         public static string RunService(DsData data, string until, int afterMilliseconds = 0)
         {
             string folder = NewFolder();
-            foreach (string file in Directory.GetFiles(Path.Combine(Root, "001_SuperiorBackupService", "bin", Configuration, "net48")))
+            foreach (string file in Directory.GetFiles(Path.Combine(Root, "Superior_Backup_Service", "bin", Configuration, "net48")))
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             string config = Path.Combine(folder, "Superior_Backup_Service.exe.config");
             File.WriteAllText(config, File.ReadAllText(config).Replace("\"60000\"", "\"300\""));
