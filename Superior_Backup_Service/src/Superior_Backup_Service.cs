@@ -39,7 +39,7 @@ namespace Superior_Backup_Service
 
         DsDBConnection dsDBConnection = new DsDBConnection();
         ProgramData toDoBackup;
-        ProgramData adyBackup;
+        ProgramData doneBackup;
 
         private System.Timers.Timer timer1;
         DateTime curDate;
@@ -147,7 +147,7 @@ namespace Superior_Backup_Service
                     {
                         // One file per weekday gives a seven-day rotation, e.g. "BackupTax
                         // Monday.dat" is replaced the following Monday.
-                        string fileName = string.Format("Backup{0} {1}.dat", row.ItemName, curDate.DayOfWeek.ToString());
+                        string fileName = string.Format("Backup{0} {1}.dat", row.ItemName, curDate.DayOfWeek);
                         string destinationPath = Path.Combine(row.DestinationPath, fileName);
 
                         SqlConnectionStringBuilder cStringBuilder = ConnectionStringHelper.GetSPCConnection(databaseName);
@@ -182,13 +182,13 @@ namespace Superior_Backup_Service
                 switch (row.ItemName)
                 {
                     case "Tax":
-                        adyBackup ^= ProgramData.Tax;
+                        doneBackup ^= ProgramData.Tax;
                         break;
                     case "Secretary":
-                        adyBackup ^= ProgramData.Secretary;
+                        doneBackup ^= ProgramData.Secretary;
                         break;
                     case "TimeCost":
-                        adyBackup ^= ProgramData.TimeCost;
+                        doneBackup ^= ProgramData.TimeCost;
                         break;
                 }
             }
@@ -301,7 +301,7 @@ namespace Superior_Backup_Service
             }
             finally
             {
-                adyBackup ^= ProgramData.Account;
+                doneBackup ^= ProgramData.Account;
             }
         }
 
@@ -316,22 +316,22 @@ namespace Superior_Backup_Service
             sqlServer.Password = cStringBuilder.Password;
             sqlServer.Connect(cStringBuilder.DataSource);
 
-            SQLDMO.Backup2Class bkpdatabse = new SQLDMO.Backup2Class();
+            SQLDMO.Backup2Class backup = new SQLDMO.Backup2Class();
 
-            bkpdatabse.Database = dbName;
-            bkpdatabse.Action = SQLDMO.SQLDMO_BACKUP_TYPE.SQLDMOBackup_Database;
+            backup.Database = dbName;
+            backup.Action = SQLDMO.SQLDMO_BACKUP_TYPE.SQLDMOBackup_Database;
             // Initialize = true overwrites the media in the file instead of appending a new backup
             // set, so each weekday file holds only the latest backup. Files uses the SQL-DMO
             // bracketed list syntax, here for a single file.
-            bkpdatabse.Initialize = true;
-            bkpdatabse.BackupSetDescription = backupSetDescription;
-            bkpdatabse.BackupSetName = backupSetName;
-            bkpdatabse.PercentCompleteNotification = 1;
-            bkpdatabse.Files = "[" + destinationPath + "]";
+            backup.Initialize = true;
+            backup.BackupSetDescription = backupSetDescription;
+            backup.BackupSetName = backupSetName;
+            backup.PercentCompleteNotification = 1;
+            backup.Files = "[" + destinationPath + "]";
 
             try
             {
-                bkpdatabse.SQLBackup(sqlServer);
+                backup.SQLBackup(sqlServer);
             }
             finally
             {
@@ -431,7 +431,7 @@ namespace Superior_Backup_Service
             }
             finally
             {
-                adyBackup ^= ProgramData.Audit;
+                doneBackup ^= ProgramData.Audit;
             }
         }
 
@@ -479,15 +479,15 @@ namespace Superior_Backup_Service
             switch (itemName)
             {
                 case "Tax":
-                    return (adyBackup & ProgramData.Tax) == 0;
+                    return (doneBackup & ProgramData.Tax) == 0;
                 case "Secretary":
-                    return (adyBackup & ProgramData.Secretary) == 0;
+                    return (doneBackup & ProgramData.Secretary) == 0;
                 case "TimeCost":
-                    return (adyBackup & ProgramData.TimeCost) == 0;
+                    return (doneBackup & ProgramData.TimeCost) == 0;
                 case "Account":
-                    return (adyBackup & ProgramData.Account) == 0;
+                    return (doneBackup & ProgramData.Account) == 0;
                 case "Audit":
-                    return (adyBackup & ProgramData.Audit) == 0;
+                    return (doneBackup & ProgramData.Audit) == 0;
             }
             return false;
         }
@@ -500,11 +500,11 @@ namespace Superior_Backup_Service
 
         void InitializeBackupWork()
         {
-            if (DateTime.Now.Date != curDate && toDoBackup == adyBackup)
+            if (DateTime.Now.Date != curDate && toDoBackup == doneBackup)
             {
                 curDate = System.DateTime.Now.Date;
                 toDoBackup = ProgramData.None;
-                adyBackup = ProgramData.None;
+                doneBackup = ProgramData.None;
                 DsData ds;
                 if (GlobalFunction.GetBackupData(out ds))
                 {
@@ -548,7 +548,7 @@ namespace Superior_Backup_Service
                 }
             }
 
-            if (toDoBackup != adyBackup)
+            if (toDoBackup != doneBackup)
             {
                 // A plan left from an earlier day ends with this catch-up pass, or an item
                 // deactivated or unscheduled since then would hold back every later day.
@@ -562,7 +562,7 @@ namespace Superior_Backup_Service
                     QueryData();
                     BackupAndZipOtherFolder();
                     if (leftOver)
-                        adyBackup = toDoBackup;
+                        doneBackup = toDoBackup;
                 }
                 finally
                 {
@@ -666,7 +666,7 @@ namespace Superior_Backup_Service
 
         private void BackupAndZipOtherFolder()
         {
-            if ((adyBackup & ProgramData.OtherFolder) != 0)
+            if ((doneBackup & ProgramData.OtherFolder) != 0)
                 return;
 
             DsData ds;
@@ -713,24 +713,24 @@ namespace Superior_Backup_Service
                 // Folders are grouped by their last path segment, and only the first of each group
                 // is zipped. The zip name comes from that segment, so two folders with the same
                 // name would write the same zip. A blank name, which has no segment, is skipped below.
-                var dupli_BackupFolder = ds.BackupFolder.GroupBy(s => string.IsNullOrWhiteSpace(s.FolderName) ? s.FolderName : new DirectoryInfo(s.FolderName).Name);
-                foreach (var folderGroup in dupli_BackupFolder)
+                var folderGroups = ds.BackupFolder.GroupBy(s => string.IsNullOrWhiteSpace(s.FolderName) ? s.FolderName : new DirectoryInfo(s.FolderName).Name);
+                foreach (var folderGroup in folderGroups)
                 {
-                    var shortcutBackupFolder = folderGroup.First();
-                    if (!string.IsNullOrWhiteSpace(shortcutBackupFolder.FolderName))
+                    var backupFolder = folderGroup.First();
+                    if (!string.IsNullOrWhiteSpace(backupFolder.FolderName))
                     {
                         NetworkConnection nc = null;
                         
                         try
                         {
-                            if (GlobalFunction.IsUNCPath(shortcutBackupFolder.FolderName))
+                            if (GlobalFunction.IsUNCPath(backupFolder.FolderName))
                             {
-                                nc = new NetworkConnection(shortcutBackupFolder.FolderName, new NetworkCredential(username, password, domainName));
+                                nc = new NetworkConnection(backupFolder.FolderName, new NetworkCredential(username, password, domainName));
                             }
 
-                            if (Directory.Exists(shortcutBackupFolder.FolderName))
+                            if (Directory.Exists(backupFolder.FolderName))
                             {
-                                string folderName = new DirectoryInfo(shortcutBackupFolder.FolderName).Name;
+                                string folderName = new DirectoryInfo(backupFolder.FolderName).Name;
                                 if (nc != null)
                                 {
                                     // For a UNC source, the share's trailing "$" is dropped from
@@ -750,9 +750,9 @@ namespace Superior_Backup_Service
                                     {
                                         zip.UseZip64WhenSaving = Zip64Option.Always;
                                         zip.StatusMessageTextWriter = Console.Out;
-                                        zip.AddDirectory(shortcutBackupFolder.FolderName, zipName);
+                                        zip.AddDirectory(backupFolder.FolderName, zipName);
                                         zip.Save(destinationPath);
-                                        WriteToEventLog("Superior Backup Service: Successful backup Folder [" + shortcutBackupFolder.FolderName + "] at  " + ds.BackupFolderSetting[0].DestinationFolder, EventLogEntryType.Information);
+                                        WriteToEventLog("Superior Backup Service: Successful backup Folder [" + backupFolder.FolderName + "] at  " + ds.BackupFolderSetting[0].DestinationFolder, EventLogEntryType.Information);
 
                                         // The source share connection is released before the
                                         // transfer, which can open its own connection. nc is set
@@ -773,7 +773,7 @@ namespace Superior_Backup_Service
                             }
                             else
                             {
-                                WriteToEventLog(string.Format("Superior Backup Service: Cannot find Backup Folder : {0}", shortcutBackupFolder.FolderName), EventLogEntryType.Error);
+                                WriteToEventLog(string.Format("Superior Backup Service: Cannot find Backup Folder : {0}", backupFolder.FolderName), EventLogEntryType.Error);
                             }
                         }
                         finally
@@ -792,7 +792,7 @@ namespace Superior_Backup_Service
             }
             finally
             {
-                adyBackup ^= ProgramData.OtherFolder;
+                doneBackup ^= ProgramData.OtherFolder;
             }
         }
 
