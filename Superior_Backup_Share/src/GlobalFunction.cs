@@ -53,16 +53,16 @@ namespace Superior_Backup_Share {
             return result.ToString();
         }
 
-        public static string  Decryption(string encrytedPassword) {
+        public static string  Decryption(string encryptedPassword) {
             string key = "sis";
-            if (key == null || key.Length <= 0) key = Reverse(encrytedPassword);
+            if (key == null || key.Length <= 0) key = Reverse(encryptedPassword);
 
             string asciiCode = ToAsciiCodeString(key);
 
-            StringBuilder result = new StringBuilder(encrytedPassword.Length / 2);
+            StringBuilder result = new StringBuilder(encryptedPassword.Length / 2);
             int currentKeyIndex = 0;
-            for (int i = 0; i + 1 < encrytedPassword.Length; i += 2) {
-                result.Append((char)(Convert.ToInt32(encrytedPassword.Substring(i, 2), 16) ^ asciiCode[currentKeyIndex]));
+            for (int i = 0; i + 1 < encryptedPassword.Length; i += 2) {
+                result.Append((char)(Convert.ToInt32(encryptedPassword.Substring(i, 2), 16) ^ asciiCode[currentKeyIndex]));
                 if (++currentKeyIndex >= asciiCode.Length)
                     currentKeyIndex = 0;
             }
@@ -87,7 +87,7 @@ namespace Superior_Backup_Share {
 
         public static string BackupDataXMLFullPath {
             get {
-                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data.xml");
+                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Constant.BackupDataXMLFileName);
             }
         }
 
